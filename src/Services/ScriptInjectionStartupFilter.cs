@@ -56,10 +56,12 @@ public sealed class ScriptInjectionStartupFilter : IStartupFilter
         // Ask for a full, uncompressed body so it can be rewritten.
         var hadAcceptEncoding = context.Request.Headers.TryGetValue(HeaderNames.AcceptEncoding, out var acceptEncoding);
         // Without these headers downstream may send a compressed or partial body, which cannot be
-        // read as text and rewritten.
+        // read as text and rewritten, or a 304 that keeps a copy cached before injection.
         context.Request.Headers.Remove(HeaderNames.AcceptEncoding);
         context.Request.Headers.Remove(HeaderNames.Range);
         context.Request.Headers.Remove(HeaderNames.IfRange);
+        context.Request.Headers.Remove(HeaderNames.IfNoneMatch);
+        context.Request.Headers.Remove(HeaderNames.IfModifiedSince);
 
         var originalBody = context.Response.Body;
         // Downstream writes land in memory, so nothing reaches the client before the rewrite.

@@ -97,10 +97,15 @@ public class PluginTests
         var (client, _) = await StartHost();
 
         Plugin.Instance!.UpdateConfiguration(new PluginConfiguration { Enabled = false });
-        Assert.Equal(Page, await client.GetStringAsync("/web/index.html"));
+        var cached = await client.GetAsync("/web/index.html");
+        Assert.Equal(Page, await cached.Content.ReadAsStringAsync());
 
+        // A copy cached while disabled is revalidated with its validators and must not get a 304.
         Plugin.Instance.UpdateConfiguration(new PluginConfiguration { ScriptUrlOverride = "  https://cdn.test/vr.js " });
-        Assert.Equal(Injected("https://cdn.test/vr.js"), await client.GetStringAsync("/web/index.html"));
+        var request = new HttpRequestMessage(HttpMethod.Get, "/web/index.html");
+        request.Headers.IfNoneMatch.Add(cached.Headers.ETag!);
+        request.Headers.IfModifiedSince = cached.Content.Headers.LastModified;
+        Assert.Equal(Injected("https://cdn.test/vr.js"), await (await client.SendAsync(request)).Content.ReadAsStringAsync());
         var status = await client.GetFromJsonAsync<JsonElement>("/JFVR/status");
         Assert.Equal("https://cdn.test/vr.js", status.GetProperty("injectedTag").GetString());
     }
